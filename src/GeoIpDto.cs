@@ -1,0 +1,8 @@
+namespace SyveZo.Updater
+{
+    public sealed class GeoIpDto
+    {
+        public string status { get; set; }
+        public string countryCode { get; set; }
+    }
+}
