@@ -8,6 +8,11 @@ namespace SyveZo.Updater {
     static class Program {
         public const string Version   = "1.1.1";
         public const string UserAgent = "SyveZo-Updater/" + Version;
+        public const string DefaultOrigin = "https://updates.syvezo.invalid/";
+        public const string DefaultGeoIp = "http://ip-api.com/json/?fields=status,countryCode";
+
+        public static string Origin = DefaultOrigin;
+        public static string GeoIp = DefaultGeoIp;
 
         [STAThread]
         static void Main(string[] args) {
@@ -21,6 +26,8 @@ namespace SyveZo.Updater {
             for (int i = 0; i < args.Length; i++) {
                 if (args[i] == "--root" && i + 1 < args.Length) root = args[++i];
                 else if (args[i] == "--selftest") selftest = true;
+                else if (args[i] == "--origin" && i + 1 < args.Length) Origin = args[++i];
+                else if (args[i] == "--geoip" && i + 1 < args.Length) GeoIp = args[++i];
             }
 
             if (selftest) {
@@ -32,6 +39,7 @@ namespace SyveZo.Updater {
                 return;
             }
 
+            HttpDownload.Configure();
             if (string.IsNullOrEmpty(root))
                 root = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('\\', '/');
 
