@@ -70,7 +70,10 @@ namespace SyveZo.Updater {
             notes.Resize += (s, e) => notes.Invalidate();
             notes.Scroll += (s, e) => notes.Invalidate();
             notes.MouseMove += (s, e) => notes.Cursor = HitAt(e.Location) != null ? Cursors.Hand : Cursors.Default;
-            notes.MouseClick += (s, e) => { if (HitAt(e.Location) != null) Open(HitAt(e.Location).Url); };
+            notes.MouseClick += (s, e) => {
+                NotesHit hit = HitAt(e.Location);
+                if (hit != null) Open(hit.Url);
+            };
             _pages[(int)UiTab.Links].Controls.Add(_links);
             var settingsPanel = new FlowLayoutPanel { Dock = DockStyle.Fill, Padding = new Padding(8) };
             settingsPanel.Controls.AddRange(new Control[] { _languageLabel, _language });
@@ -230,7 +233,8 @@ namespace SyveZo.Updater {
 
         void Open(string url) {
             try {
-                Process.Start(url);
+                if (Environment.OSVersion.Platform == PlatformID.Unix) Process.Start("xdg-open", url);
+                else Process.Start(url);
             }
             catch (Exception ex) {
                 Fail("Не удалось открыть ссылку", "Could not open the link", ex);
