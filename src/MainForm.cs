@@ -202,9 +202,7 @@ namespace SyveZo.Updater {
             ShowProgress();
             if (error is OperationCanceledException)
                 SetStatus("Обновление отменено", "The update was cancelled");
-            else if (error != null && _updater.TooOld)
-                ShowCheck();
-            else if (error != null)
+            else if (error != null && !_updater.TooOld)
                 Fail("Ошибка обновления", "The update failed", error);
             else
                 ShowCheck();
@@ -344,10 +342,12 @@ namespace SyveZo.Updater {
                     i += literal;
                     continue;
                 }
-                int mid = s.IndexOf("](", i, StringComparison.Ordinal), stop = mid < 0 ? -1 : s.IndexOf(')', mid);
-                if (span == null && s[i] == '[' && stop > 0) {
-                    span = new NotesSpan { Text = s.Substring(i + 1, mid - i - 1), Url = s.Substring(mid + 2, stop - mid - 2), Color = LinkColor };
-                    end = stop + 1;
+                if (span == null && s[i] == '[') {
+                    int mid = s.IndexOf("](", i, StringComparison.Ordinal), stop = mid < 0 ? -1 : s.IndexOf(')', mid);
+                    if (stop > 0) {
+                        span = new NotesSpan { Text = s.Substring(i + 1, mid - i - 1), Url = s.Substring(mid + 2, stop - mid - 2), Color = LinkColor };
+                        end = stop + 1;
+                    }
                 }
                 if (span == null && (string.CompareOrdinal(s, i, "http://", 0, 7) == 0 || string.CompareOrdinal(s, i, "https://", 0, 8) == 0)) {
                     end = s.IndexOf(' ', i);

@@ -73,11 +73,6 @@ namespace SyveZo.Updater.Tests
             lock (_requests) return _requests.Where(r => r.Contains("/objects/")).ToArray();
         }
 
-        static string Json(object value)
-        {
-            return JsonUtil.ToJson(value);
-        }
-
         ManifestFileDto Publish(string path, string text, bool onMirror = false)
         {
             byte[] data = Encoding.UTF8.GetBytes(text);
@@ -98,14 +93,14 @@ namespace SyveZo.Updater.Tests
         {
             string srv = Path.Combine(_dir, "srv");
             File.WriteAllText(Path.Combine(srv, "latest.json"),
-                Json(new LatestDto { build = "7.2", manifest = "m/7.2.json", min_updater = minUpdater }));
+                JsonUtil.ToJson(new LatestDto { build = "7.2", manifest = "m/7.2.json", min_updater = minUpdater }));
             Directory.CreateDirectory(Path.Combine(srv, "m"));
-            File.WriteAllText(Path.Combine(srv, "m", "7.2.json"), Json(new ManifestDto {
+            File.WriteAllText(Path.Combine(srv, "m", "7.2.json"), JsonUtil.ToJson(new ManifestDto {
                 build = "7.2", hash_algo = "sha256", compression = "gzip", files = files.ToList(), delete = new List<string> { "old.dat" }
             }));
-            File.WriteAllText(Path.Combine(srv, "mirrors.json"), Json(new MirrorsDto { mirrors = new List<MirrorDto> {
+            File.WriteAllText(Path.Combine(srv, "mirrors.json"), JsonUtil.ToJson(new MirrorsDto { mirrors = new List<MirrorDto> {
                 new MirrorDto { id = "de", regions = new List<string> { "DE", "AT" }, base_url = _origin + "mirror/" } } }));
-            File.WriteAllText(Path.Combine(srv, "geoip.json"), Json(new GeoIpDto { status = "success", countryCode = country }));
+            File.WriteAllText(Path.Combine(srv, "geoip.json"), JsonUtil.ToJson(new GeoIpDto { status = "success", countryCode = country }));
             return new ClientUpdater(Path.Combine(_dir, "root"), _origin, _origin + "geoip.json");
         }
 
