@@ -87,6 +87,7 @@ namespace SyveZo.Updater {
                 _settings.Save(_root);
                 _notesTime = null;
                 ApplyLanguage();
+                ShowLinks();
                 LoadNotes();
             };
 
@@ -141,7 +142,6 @@ namespace SyveZo.Updater {
             _cancel.Text = L("Отмена", "Cancel");
             _languageLabel.Text = L("Язык:", "Language:");
             _status.Text = L(_statusRu, _statusEn);
-            ShowLinks();
         }
 
         void SetStatus(string ru, string en) {
