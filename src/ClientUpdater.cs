@@ -96,7 +96,7 @@ namespace SyveZo.Updater
 
         void Install(ManifestFileDto f, ManifestDto m, string source, CancellationToken ct)
         {
-            string tmp = Path.Combine(_root, "updater", "tmp", f.hash);
+            string tmp = TargetOf("updater/tmp/" + f.hash);
             try
             {
                 Fetch(source + f.@object, tmp, f.download_size, ct);
@@ -159,7 +159,11 @@ namespace SyveZo.Updater
 
         string TargetOf(string relPath)
         {
-            return Path.Combine(_root, relPath.Replace('\\', '/'));
+            string root = Path.GetFullPath(_root).TrimEnd('/', '\\') + Path.DirectorySeparatorChar;
+            string path = Path.GetFullPath(Path.Combine(root, relPath.Replace('\\', '/')));
+            if (!path.StartsWith(root, StringComparison.OrdinalIgnoreCase))
+                throw new IOException("path outside the client folder: " + relPath);
+            return path;
         }
 
         static string HashOf(string path, string algo)

@@ -67,7 +67,16 @@ namespace SyveZo.Updater
                 {
                     char ch = json[i++];
                     if (ch == '\\' && i < json.Length)
-                        sb.Append(json[i++]);
+                    {
+                        char e = json[i++];
+                        if (e == 'u' && i + 4 <= json.Length)
+                        {
+                            sb.Append((char)Convert.ToInt32(json.Substring(i, 4), 16));
+                            i += 4;
+                        }
+                        else
+                            sb.Append(e == 'n' ? '\n' : e == 'r' ? '\r' : e == 't' ? '\t' : e == 'b' ? '\b' : e == 'f' ? '\f' : e);
+                    }
                     else if (ch == '"')
                         break;
                     else

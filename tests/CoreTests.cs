@@ -66,8 +66,8 @@ namespace SyveZo.Updater.Tests
         [Fact]
         public void DeleteListComesFromTheLastArrayWithEscapesAndStopsAtANonString()
         {
-            string json = "{\"files\":[],\"delete\":[\"first\"],\"x\":{\"delete\":[\"a\\\"b\", \"c\\\\d\", 3, \"e\"]}}";
-            Assert.Equal(new[] { "a\"b", "c\\d" }, JsonUtil.ExtractTopLevelStringArray(json, "delete"));
+            string json = "{\"files\":[],\"delete\":[\"first\"],\"x\":{\"delete\":[\"a\\\"b\", \"c\\\\d\", \"\\u0444\\t\", 3, \"e\"]}}";
+            Assert.Equal(new[] { "a\"b", "c\\d", "\u0444\t" }, JsonUtil.ExtractTopLevelStringArray(json, "delete"));
             Assert.Null(JsonUtil.ExtractTopLevelStringArray("{\"delete\":null}", "delete"));
             Assert.Empty(JsonUtil.ParseManifest("{\"files\":[]}").delete);
         }

@@ -154,6 +154,15 @@ namespace SyveZo.Updater.Tests
         }
 
         [Fact]
+        public void AFilePathOutsideTheRootFailsAndWritesNothingThere()
+        {
+            var updater = Release("1.1.1", "US", Publish("../outside.txt", "x"));
+
+            Assert.Throws<IOException>(() => updater.Update(CancellationToken.None));
+            Assert.False(File.Exists(Path.Combine(_dir, "outside.txt")));
+        }
+
+        [Fact]
         public void AnUpdaterOlderThanMinUpdaterRefuses()
         {
             var updater = Release("1.2.0", "US", Publish("a.txt", "x"));
