@@ -24,7 +24,7 @@ namespace SyveZo.Updater
 
         public ClientUpdater(string root, string origin, string geoIp)
         {
-            _root = root;
+            _root = Path.GetFullPath(root).TrimEnd('/', '\\') + Path.DirectorySeparatorChar;
             _origin = origin;
             _geoIp = geoIp;
             _state = new LocalStateStore(root);
@@ -159,9 +159,8 @@ namespace SyveZo.Updater
 
         string TargetOf(string relPath)
         {
-            string root = Path.GetFullPath(_root).TrimEnd('/', '\\') + Path.DirectorySeparatorChar;
-            string path = Path.GetFullPath(Path.Combine(root, relPath.Replace('\\', '/')));
-            if (!path.StartsWith(root, StringComparison.OrdinalIgnoreCase))
+            string path = Path.GetFullPath(Path.Combine(_root, relPath.Replace('\\', '/')));
+            if (!path.StartsWith(_root, StringComparison.OrdinalIgnoreCase))
                 throw new IOException("path outside the client folder: " + relPath);
             return path;
         }
