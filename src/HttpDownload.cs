@@ -247,7 +247,7 @@ namespace SyveZo.Updater
         {
             var req = (HttpWebRequest)WebRequest.Create(url);
             req.Method = "GET";
-            req.UserAgent = "SyveZo-Updater/1.1.1";
+            req.UserAgent = Program.UserAgent;
             req.Timeout = timeoutMs;
             req.AllowAutoRedirect = true;
 
