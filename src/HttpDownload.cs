@@ -45,7 +45,7 @@ namespace SyveZo.Updater
                 {
                     // Request header format is always IMF-fixdate GMT; .NET
                     // converts the local DateTime in IfModifiedSince.
-                    var utc = DateTime.SpecifyKind(ifModifiedSinceUtc.Value, DateTimeKind.Utc);
+                    var utc = DateTime.SpecifyKind(d, DateTimeKind.Utc);
                     req.IfModifiedSince = utc.ToLocalTime();
                 }
             }
@@ -181,8 +181,7 @@ namespace SyveZo.Updater
             if (m.IndexOf(" 404 ", StringComparison.Ordinal) >= 0) return true;
             if (m.IndexOf("HTTP 404", StringComparison.OrdinalIgnoreCase) >= 0) return true;
             if (ex.InnerException != null && IsNotFound(ex.InnerException)) return true;
-            var st = TryStatusCode(ex);
-            return st == 404;
+            return TryStatusCode(ex) == 404;
         }
 
         /// <summary>

@@ -43,7 +43,7 @@ namespace SyveZo.Updater
                 if (e.size != fi.Length) return false;
                 DateTime logged;
                 if (!DateTime.TryParse(e.mtime, CultureInfo.InvariantCulture,
-                        System.Globalization.DateTimeStyles.AdjustToUniversal | System.Globalization.DateTimeStyles.AssumeUniversal,
+                        DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal,
                         out logged))
                     return false;
                 return AlmostEqualUtc(logged, fi.LastWriteTimeUtc);
