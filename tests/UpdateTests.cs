@@ -12,7 +12,7 @@ using Xunit;
 
 namespace SyveZo.Updater.Tests
 {
-    /// <summary>The update job against an HttpListener serving a release written to a temporary folder.</summary>
+    /// <summary>Updates against an HttpListener serving a release written to a temporary folder.</summary>
     public class UpdateTests : IDisposable
     {
         readonly string _dir = Path.Combine(Path.GetTempPath(), "syvezo-update-" + Guid.NewGuid().ToString("N"));
